@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
+using System.Threading.Tasks;
 using HamsterInput.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -61,6 +62,59 @@ namespace HamsterInput.Cloud
             }
 
             return parts.Count == 0 ? ex.GetType().Name : string.Join(" → ", parts);
+        }
+    }
+
+    /// <summary>
+    /// 云端运行时接口：心跳、长轮询拉取手机消息、下线通知。
+    /// HTTP 错误或 ok=false 返回 Ok=false 与云端的 message；连接失败等传输异常抛给调用方。
+    /// </summary>
+    public class CloudApiClient
+    {
+        private static readonly System.Text.Json.JsonSerializerOptions JsonOptions =
+            new(System.Text.Json.JsonSerializerDefaults.Web);
+
+        // 超时须远大于 12 秒的长轮询
+        private readonly HttpClient _http = CloudHttp.Create(TimeSpan.FromSeconds(60));
+
+        public Task<ApiResult<RuntimeHeartbeatData>> RuntimeHeartbeatAsync(HeartbeatRequest request, CancellationToken ct) =>
+            SendAsync<RuntimeHeartbeatData>(HttpMethod.Post, "/api/runtime/heartbeat", request, ct);
+
+        public Task<ApiResult<RuntimePullData>> RuntimePullAsync(string code, int waitSeconds, CancellationToken ct) =>
+            SendAsync<RuntimePullData>(HttpMethod.Get, $"/api/runtime/pull?code={Uri.EscapeDataString(code)}&wait={waitSeconds}", null, ct);
+
+        public Task<ApiResult<object>> RuntimeOfflineAsync(string code, CancellationToken ct) =>
+            SendAsync<object>(HttpMethod.Post, "/api/runtime/offline", new { code }, ct);
+
+        private async Task<ApiResult<T>> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
+        {
+            using var request = new HttpRequestMessage(method, CloudEndpoints.ApiUri(path));
+            if (body != null)
+            {
+                request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
+            }
+
+            using var resp = await _http.SendAsync(request, ct);
+            ApiResult<T>? result = null;
+            try
+            {
+                result = await resp.Content.ReadFromJsonAsync<ApiResult<T>>(JsonOptions, ct);
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                // 非 JSON 应答（如网关错误页）
+            }
+
+            if (resp.IsSuccessStatusCode && result != null)
+            {
+                return result;
+            }
+
+            return new ApiResult<T>
+            {
+                Ok = false,
+                Message = string.IsNullOrWhiteSpace(result?.Message) ? $"HTTP {(int)resp.StatusCode}" : result.Message,
+            };
         }
     }
 

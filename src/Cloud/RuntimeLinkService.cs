@@ -27,6 +27,8 @@ namespace HamsterInput.Cloud
         public string OwnerLabel { get; private set; } = "";
         /// <summary>云端识别的局域网兜底地址，作为主地址的备用。</summary>
         public string LanHint { get; private set; } = "";
+        /// <summary>最近一次下线通知（自带 4 秒时限），退出时等它送达云端。</summary>
+        public Task OfflineNotice { get; private set; } = Task.CompletedTask;
         public event Action? PhonePresenceChanged;
         public event Action? CloudReachableChanged;
         public event Action? LinkInfoChanged;
@@ -129,7 +131,7 @@ namespace HamsterInput.Cloud
                 return;
             }
 
-            _ = Task.Run(async () =>
+            OfflineNotice = Task.Run(async () =>
             {
                 try
                 {
