@@ -101,9 +101,14 @@ app.MapPost("/api/phone/send", (SendBody body) =>
 // 更新清单：DIR/manifest.json 原样返回；没有时 404（即「无新版本」）
 app.MapGet("/api/update/latest", () =>
 {
+    if (string.IsNullOrEmpty(updatesDir))
+    {
+        return Results.NotFound();
+    }
+
     try
     {
-        return Results.Text(File.ReadAllText(Path.Combine(updatesDir ?? "", "manifest.json")), "application/json");
+        return Results.Text(File.ReadAllText(Path.Combine(updatesDir, "manifest.json")), "application/json");
     }
     catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
     {
