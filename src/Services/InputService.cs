@@ -154,7 +154,11 @@ namespace HamsterInput.Services
             if (OperatingSystem.IsWindows())
             {
                 keys.ForEach(k => keybd_event(k.Vk, 0, 0, UIntPtr.Zero));
-                keys.AsEnumerable().Reverse().ToList().ForEach(k => keybd_event(k.Vk, 0, KEYEVENTF_KEYUP, UIntPtr.Zero));
+                for (var i = keys.Count - 1; i >= 0; i--)
+                {
+                    keybd_event(keys[i].Vk, 0, KEYEVENTF_KEYUP, UIntPtr.Zero);
+                }
+
                 return;
             }
 
