@@ -25,7 +25,7 @@ namespace HamsterInput.Tests
         }
     }
 
-    /// <summary>在 DISPLAY 的根窗口上挂一个 xev：Xvfb 上要有客户端在听，指针移动才看得见；并收集它打印的事件。</summary>
+    /// <summary>在 DISPLAY 的根窗口上挂一个 xev，收集它打印的事件。</summary>
     internal sealed class XEvents : IDisposable
     {
         private readonly Process _xev;
