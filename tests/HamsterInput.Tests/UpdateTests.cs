@@ -19,6 +19,13 @@ namespace HamsterInput.Tests
             var (available, manifest, _) = await updates.CheckAsync();
             Assert.True(available);
             Assert.Equal(173, manifest.VersionCode);
+
+            // 清单的 SHA256 与安装包不符：不留作待安装
+            manifest.Sha256 = "00";
+            Assert.False((await updates.DownloadToPendingAsync(manifest)).ok);
+            Assert.False(UpdateService.TryGetReadyPending(out _, out _));
+
+            manifest.Sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(setup)));
             Assert.True((await updates.DownloadToPendingAsync(manifest)).ok);
 
             Assert.True(UpdateService.TryGetReadyPending(out var version, out var path));

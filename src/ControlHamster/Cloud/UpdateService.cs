@@ -522,6 +522,19 @@ namespace HamsterInput.Cloud
                         await output.FlushAsync(ct);
                     }
 
+                    // 清单带 SHA256 时校验安装包，不符即删除，防止被篡改的安装包被解压运行
+                    if (!string.IsNullOrWhiteSpace(manifest.Sha256))
+                    {
+                        string actual;
+                        using (FileStream check = File.OpenRead(target))
+                            actual = Convert.ToHexString(SHA256.HashData(check));
+                        if (!string.Equals(actual, manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Delete(target);
+                            return (false, "安装包校验失败，请稍后重试");
+                        }
+                    }
+
                     return (true, target);
                 }
             }
