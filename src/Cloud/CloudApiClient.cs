@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using HamsterInput.Utils;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using HamsterInput.Models;
 
 namespace HamsterInput.Cloud
 {

@@ -1,10 +1,4 @@
-using System;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Http;
-using System.Security.Cryptography;
 using Newtonsoft.Json;
-using HamsterInput.Utils;
 
 namespace HamsterInput.Cloud
 {
