@@ -335,13 +335,13 @@ namespace HamsterInput.Cloud
 
         private static string BuildApplyScript(string sourceDir, string installDir, string workDir)
         {
-            string q(string path) => "'" + path.Replace("'", "''") + "'";
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            string Quote(string path) => "'" + path.Replace("'", "''") + "'";
+            StringBuilder sb = new StringBuilder();
             sb.AppendLine("param(");
-            sb.AppendLine("  [string]$src = " + q(sourceDir) + ",");
-            sb.AppendLine("  [string]$dst = " + q(installDir) + ",");
-            sb.AppendLine("  [string]$work = " + q(workDir) + ",");
-            sb.AppendLine("  [string]$pending = " + q(PendingJsonPath));
+            sb.AppendLine("  [string]$src = " + Quote(sourceDir) + ",");
+            sb.AppendLine("  [string]$dst = " + Quote(installDir) + ",");
+            sb.AppendLine("  [string]$work = " + Quote(workDir) + ",");
+            sb.AppendLine("  [string]$pending = " + Quote(PendingJsonPath));
             sb.AppendLine(")");
             sb.AppendLine("$ErrorActionPreference = 'Continue'");
             // 安装目录在 Program Files 等保护路径时需要管理员权限才能覆盖。
